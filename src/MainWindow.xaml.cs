@@ -241,9 +241,21 @@ public partial class MainWindow : Window
     private async Task RefreshGameTrustAsync()
     {
         _installedGameVerified = false;
-        if (_licenseService is null || _claims is null || _gamePath is null || !IsInstalledGameValid()) return;
+        if (_licenseService is null || _claims is null || _gamePath is null || !IsInstalledGameValid()) { UpdateGamePathText(); return; }
         try { _installedGameVerified = await _licenseService.VerifyInstalledGameAsync(_gamePath, _claims); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException) { _installedGameVerified = false; }
+        UpdateGamePathText();
+        if (_installedGameVerified) SaveGamePath();
+    }
+
+    private void SaveGamePath()
+    {
+        try
+        {
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(_gamePathFile)!);
+            System.IO.File.WriteAllText(_gamePathFile, _gamePath);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }
 
     private void RefreshUpdateStatus()

@@ -163,3 +163,194 @@ internal sealed class LicenseConfig
     [JsonPropertyName("manifestPublicKeyPem")]
     public string? ManifestPublicKeyPem { get; set; }
 }
+
+internal sealed class LicenseException : Exception
+{
+    public LicenseException(string message)
+        : base(message)
+    {
+    }
+}
+
+internal sealed class SignedDocument
+{
+    [JsonPropertyName("payload")]
+    public string? Payload { get; set; }
+
+    [JsonPropertyName("signature")]
+    public string? Signature { get; set; }
+}
+
+internal sealed class ActivationError
+{
+    [JsonPropertyName("error")]
+    public string? Error { get; set; }
+}
+
+internal sealed class LicenseService : IDisposable
+{
+    internal const int ProductId = 16;
+    private readonly HttpClient _http = new();
+    private readonly Uri _activationEndpoint;
+    private readonly ECDsa _licenseKey;
+    private readonly ECDsa _manifestKey;
+
+    public LicenseService(LicenseConfig config)
+    {
+        if (!Uri.TryCreate(config.ActivationEndpoint, UriKind.Absolute, out var endpoint) || endpoint.Scheme is not ("http" or "https"))
+        {
+            throw new LicenseException("Configuration de licence invalide : l’adresse du service d’activation est absente.");
+        }
+
+        _activationEndpoint = endpoint;
+        _licenseKey = ImportPublicKey(config.LicensePublicKeyPem);
+        _manifestKey = ImportPublicKey(config.ManifestPublicKeyPem);
+    }
+
+    internal static string DataDirectory =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GardemexScienceLabs");
+
+    private static string CacheFile => Path.Combine(DataDirectory, "license.json");
+
+    public async Task<LicenseClaims> ActivateAsync(string key)
+    {
+        var request = new ActivationRequest { LicenseKey = key.Trim(), DeviceId = DeviceIdentity.GetDeviceId() };
+        using var content = new StringContent(JsonSerializer.Serialize(request), Encoding.UTF8, "application/json");
+        using var response = await _http.PostAsync(_activationEndpoint, content);
+        var body = await response.Content.ReadAsByteArrayAsync();
+        if (!response.IsSuccessStatusCode)
+        {
+            string? error = null;
+            try { error = JsonSerializer.Deserialize<ActivationError>(body)?.Error; }
+            catch (JsonException) { }
+            throw new LicenseException(string.IsNullOrWhiteSpace(error) ? "Le service d’activation a refusé cette clé de licence." : error);
+        }
+
+        LicenseClaims? claims;
+        try { claims = AcceptedClaims(JsonSerializer.Deserialize<SignedDocument>(body), request.DeviceId); }
+        catch (JsonException) { claims = null; }
+        if (claims is null)
+        {
+            throw new LicenseException("La preuve de licence reçue n’est pas valide pour cet appareil.");
+        }
+
+        Directory.CreateDirectory(DataDirectory);
+        await File.WriteAllBytesAsync(CacheFile, body);
+        return claims;
+    }
+
+    public async Task<LicenseClaims?> LoadUsableCachedLicenseAsync(DateTimeOffset now)
+    {
+        if (!File.Exists(CacheFile)) return null;
+        var signed = JsonSerializer.Deserialize<SignedDocument>(await File.ReadAllBytesAsync(CacheFile));
+        string deviceId;
+        try { deviceId = DeviceIdentity.GetDeviceId(); }
+        catch (LicenseException) { return null; }
+        var claims = AcceptedClaims(signed, deviceId);
+        return claims is null || ParseDate(claims.IssuedAt) > now ? null : claims;
+    }
+
+    public ReleaseClaim? NewestInstallableRelease(LicenseClaims claims, DateTimeOffset now) =>
+        claims.Releases?
+            .Where(release => Covers(claims, release) && release.ManifestUrl is not null && ParseDate(release.PublishedAt) <= now)
+            .MaxBy(release => ParseDate(release.PublishedAt));
+
+    public bool CanUpdate(LicenseClaims claims, DateTimeOffset now) =>
+        HasLifetimeUpdates(claims) || InUpdatePeriod(claims, now);
+
+    public static string GetLicenseScopeLabel(LicenseClaims claims)
+    {
+        var family = string.IsNullOrWhiteSpace(claims.LicensingFamily) ? "standard" : claims.LicensingFamily;
+        var labs = claims.LabIds is { Count: > 0 } ? string.Join(", ", claims.LabIds) : "aucun";
+        return $"Licence {family} · labs inclus : {labs}.";
+    }
+
+    public async Task<bool> VerifyInstalledGameAsync(string gameExePath, LicenseClaims claims)
+    {
+        var gameDirectory = Path.GetDirectoryName(gameExePath)!;
+        var proofPath = Path.Combine(gameDirectory, "release.json");
+        if (!File.Exists(proofPath)) return false;
+        ReleaseManifest? manifest;
+        try { manifest = ReadManifest(JsonSerializer.Deserialize<SignedDocument>(await File.ReadAllBytesAsync(proofPath))); }
+        catch (JsonException) { return false; }
+        if (manifest is null || claims.Releases?.Any(release => release.Version == manifest.Version && Covers(claims, release)) != true) return false;
+        foreach (var file in manifest.Components.Where(component => !component.Optional).SelectMany(component => component.Files))
+        {
+            if (!await ReleaseInstaller.FileMatchesAsync(Path.Combine(gameDirectory, file.Path), file)) return false;
+        }
+
+        return true;
+    }
+
+    internal static bool Covers(LicenseClaims claims, ReleaseClaim release) =>
+        (release.Version is not null && claims.AcquiredVersionValues?.Contains(release.Version) == true)
+        || HasLifetimeUpdates(claims)
+        || (ParseDate(release.PublishedAt) is { } published && InUpdatePeriod(claims, published));
+
+    internal ReleaseManifest? ReadManifest(SignedDocument? signed)
+    {
+        var payload = VerifiedPayload(signed, _manifestKey);
+        var manifest = payload is null ? null : JsonSerializer.Deserialize<ReleaseManifest>(payload);
+        return manifest?.ProductId == ProductId ? manifest : null;
+    }
+
+    public void Dispose()
+    {
+        _http.Dispose();
+        _licenseKey.Dispose();
+        _manifestKey.Dispose();
+    }
+
+    private LicenseClaims? AcceptedClaims(SignedDocument? signed, string deviceId)
+    {
+        var payload = VerifiedPayload(signed, _licenseKey);
+        var claims = payload is null ? null : JsonSerializer.Deserialize<LicenseClaims>(payload);
+        if (claims is not { SchemaVersion: 1, ProductId: ProductId } || claims.DeviceId != deviceId) return null;
+        var acquired = claims.AcquiredVersionsRaw;
+        claims.AcquiredVersionValues = acquired.ValueKind switch
+        {
+            JsonValueKind.String => [acquired.GetString()!],
+            JsonValueKind.Array => acquired.EnumerateArray().Where(v => v.ValueKind == JsonValueKind.String).Select(v => v.GetString()!).ToList(),
+            _ => [],
+        };
+        return claims;
+    }
+
+    private static byte[]? VerifiedPayload(SignedDocument? signed, ECDsa key)
+    {
+        if (signed?.Payload is null || signed.Signature is null) return null;
+        try
+        {
+            var payload = Convert.FromBase64String(signed.Payload);
+            return key.VerifyData(payload, Convert.FromBase64String(signed.Signature), HashAlgorithmName.SHA256) ? payload : null;
+        }
+        catch (FormatException)
+        {
+            return null;
+        }
+    }
+
+    private static bool HasLifetimeUpdates(LicenseClaims claims) =>
+        claims.UpdatesLifetime == true || claims.LicensingFamily == "family";
+
+    private static bool InUpdatePeriod(LicenseClaims claims, DateTimeOffset moment) =>
+        claims.UpdatePeriods?.Any(period => ParseDate(period.Start) <= moment && moment <= ParseDate(period.End)) == true;
+
+    private static DateTimeOffset? ParseDate(string? value) =>
+        DateTimeOffset.TryParse(value, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out var date) ? date : null;
+
+    private static ECDsa ImportPublicKey(string? pem)
+    {
+        var key = ECDsa.Create();
+        try
+        {
+            key.ImportFromPem(pem);
+            return key;
+        }
+        catch (Exception exception) when (exception is ArgumentException or CryptographicException)
+        {
+            key.Dispose();
+            throw new LicenseException("Configuration de licence invalide : une clé publique ne peut pas être lue.");
+        }
+    }
+}
