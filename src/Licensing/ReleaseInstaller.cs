@@ -128,10 +128,12 @@ internal sealed class ReleaseInstaller : IDisposable
                 Directory.Move(previous, gameDirectory);
                 throw;
             }
+
+            if (Directory.Exists(previous)) Directory.Delete(previous, true);
         }
         finally
         {
-            foreach (var directory in new[] { staging, previous }.Where(Directory.Exists)) Directory.Delete(directory, true);
+            if (Directory.Exists(staging)) Directory.Delete(staging, true);
         }
 
         return Path.Combine(gameDirectory, GameExeName);
