@@ -118,7 +118,7 @@ public partial class MainWindow : Window
     {
         if (_claims is not { CanPlay: true } || !_installedGameVerified || !IsInstalledGameValid()) return;
         try { Process.Start(new ProcessStartInfo { FileName = _gamePath!, WorkingDirectory = System.IO.Path.GetDirectoryName(_gamePath!), UseShellExecute = false }); }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException) { StatusText.Text = "Le jeu installé n’a pas pu démarrer. Vérifiez son installation."; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or System.ComponentModel.Win32Exception) { StatusText.Text = "Le jeu installé n’a pas pu démarrer. Vérifiez son installation."; }
     }
 
     private IReadOnlyList<string> SelectedOptions()
