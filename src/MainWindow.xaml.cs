@@ -3,6 +3,7 @@ using System.IO;
 using System.Net.Http;
 using System.Text.Json;
 using System.Windows;
+using System.Windows.Controls;
 using ZalmeLix.Licensing;
 using Microsoft.Win32;
 
@@ -11,7 +12,7 @@ namespace ZalmeLix;
 public partial class MainWindow : Window
 {
     private const string GameExeName = "GardemexScienceLabs.exe";
-    private readonly string _gamePathFile = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GardemexScienceLabs", "game-path.txt");
+    private readonly string _gamePathFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GardemexScienceLabs", "game-path.txt");
     private readonly LicenseService? _licenseService;
     private readonly ReleaseInstaller? _releaseInstaller;
     private LicenseClaims? _claims;
@@ -27,7 +28,7 @@ public partial class MainWindow : Window
         UpdateGamePathText();
         try
         {
-            var configPath = System.IO.Path.Combine(AppContext.BaseDirectory, "licence.config.json");
+            var configPath = Path.Combine(AppContext.BaseDirectory, "licence.config.json");
             if (!File.Exists(configPath)) throw new LicenseException("Configuration de licence absente. Installez une version configurée du launcher.");
             LicenseConfig cfg = JsonSerializer.Deserialize<LicenseConfig>(File.ReadAllBytes(configPath)) ?? throw new LicenseException("Configuration de licence invalide.");
             _licenseService = new(cfg);
@@ -107,9 +108,9 @@ public partial class MainWindow : Window
     {
         var dialog = new OpenFileDialog { Title = "Choisir Gardemex Science Labs installé", Filter = $"{GameExeName}|{GameExeName}", CheckFileExists = true, FileName = GameExeName };
         if (dialog.ShowDialog(this) != true) return;
-        if (!string.Equals(System.IO.Path.GetFileName(dialog.FileName), GameExeName, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(Path.GetFileName(dialog.FileName), GameExeName, StringComparison.OrdinalIgnoreCase))
         { StatusText.Text = "Sélectionnez le fichier GardemexScienceLabs.exe."; return; }
-        _gamePath = System.IO.Path.GetFullPath(dialog.FileName); await RefreshGameTrustAsync();
+        _gamePath = Path.GetFullPath(dialog.FileName); await RefreshGameTrustAsync();
         StatusText.Text = _installedGameVerified ? "Installation signée vérifiée." : "Cette installation n’a pas de preuve de release valide. Installez le jeu depuis le launcher.";
         UpdateButtons();
     }
@@ -117,7 +118,7 @@ public partial class MainWindow : Window
     private void Play_Click(object sender, RoutedEventArgs e)
     {
         if (_claims is not { CanPlay: true } || !_installedGameVerified || !IsInstalledGameValid()) return;
-        try { Process.Start(new ProcessStartInfo { FileName = _gamePath!, WorkingDirectory = System.IO.Path.GetDirectoryName(_gamePath!), UseShellExecute = false }); }
+        try { Process.Start(new ProcessStartInfo { FileName = _gamePath!, WorkingDirectory = Path.GetDirectoryName(_gamePath!), UseShellExecute = false }); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or System.ComponentModel.Win32Exception) { StatusText.Text = "Le jeu installé n’a pas pu démarrer. Vérifiez son installation."; }
     }
 
@@ -130,7 +131,7 @@ public partial class MainWindow : Window
         if (HappyCodeOption.IsChecked == true) options.Add(happyCodeComponent);
         if (HappyCodeCppOption.IsChecked == true) options.Add(happyCodeCppComponent);
         if (HappyCodeRustOption.IsChecked == true) options.Add(happyCodeRustComponent);
-        var module = ModulesPanel.Children.OfType<System.Windows.Controls.CheckBox>().ToList();
+        var module = ModulesPanel.Children.OfType<CheckBox>().ToList();
         if (module.Count > 0)
         {
             options.AddRange(module.Where(box => box.IsChecked == true).Select(box => (string)box.Tag));
@@ -152,7 +153,7 @@ public partial class MainWindow : Window
         { return; }
         foreach (var component in components.Where(c => c.Id.StartsWith("lab-", StringComparison.Ordinal)))
         {
-            var box = new System.Windows.Controls.CheckBox { Content = component.Label ?? component.Id, Tag = component.Id, IsChecked = !_modulesOff.Contains(component.Id), Margin = new(0, 3, 0, 3) };
+            var box = new CheckBox { Content = component.Label ?? component.Id, Tag = component.Id, IsChecked = !_modulesOff.Contains(component.Id), Margin = new(0, 3, 0, 3) };
             box.Checked += Module_Changed; box.Unchecked += Module_Changed;
             ModulesPanel.Children.Add(box);
         }
@@ -165,12 +166,12 @@ public partial class MainWindow : Window
     // = tout coché.
     private void Module_Changed(object sender, RoutedEventArgs e)
     {
-        if (sender is not System.Windows.Controls.CheckBox { Tag: string id } box) return;
+        if (sender is not CheckBox { Tag: string id } box) return;
         if (box.IsChecked == true) _modulesOff.Remove(id); else _modulesOff.Add(id);
         try
         {
-            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(_modulesOffFile)!);
-            System.IO.File.WriteAllText(_modulesOffFile, System.Text.Json.JsonSerializer.Serialize(_modulesOff.OrderBy(x => x, StringComparer.Ordinal)));
+            Directory.CreateDirectory(Path.GetDirectoryName(_modulesOffFile)!);
+            File.WriteAllText(_modulesOffFile, JsonSerializer.Serialize(_modulesOff.OrderBy(x => x, StringComparer.Ordinal)));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }
@@ -180,7 +181,7 @@ public partial class MainWindow : Window
 
     private void LoadModulesOff()
     {
-        try { if (System.IO.File.Exists(_modulesOffFile)) foreach (var id in JsonSerializer.Deserialize<string[]>(System.IO.File.ReadAllText(_modulesOffFile)) ?? []) _modulesOff.Add(id); }
+        try { if (File.Exists(_modulesOffFile)) foreach (var id in JsonSerializer.Deserialize<string[]>(File.ReadAllText(_modulesOffFile)) ?? []) _modulesOff.Add(id); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { }
     }
 
@@ -200,7 +201,7 @@ public partial class MainWindow : Window
         const string happyCodeCppComponent = "happycode-cpp";
         const string happyCodeRustComponent = "happycode-rust";
         string[] selected = ["happycode"];
-        try { if (System.IO.File.Exists(_optionsFile)) selected = JsonSerializer.Deserialize<string[]>(System.IO.File.ReadAllText(_optionsFile)) ?? []; }
+        try { if (File.Exists(_optionsFile)) selected = JsonSerializer.Deserialize<string[]>(File.ReadAllText(_optionsFile)) ?? []; }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { }
         _loadingOptions = true;
         HappyCodeOption.IsChecked = selected.Contains(happyCodeComponent);
@@ -213,8 +214,8 @@ public partial class MainWindow : Window
     {
         try
         {
-            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(_optionsFile)!);
-            System.IO.File.WriteAllText(_optionsFile, JsonSerializer.Serialize(SelectedOptions()));
+            Directory.CreateDirectory(Path.GetDirectoryName(_optionsFile)!);
+            File.WriteAllText(_optionsFile, JsonSerializer.Serialize(SelectedOptions()));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }
@@ -223,10 +224,10 @@ public partial class MainWindow : Window
     {
         try
         {
-            if (System.IO.File.Exists(_gamePathFile))
+            if (File.Exists(_gamePathFile))
             {
-                var saved = System.IO.File.ReadAllText(_gamePathFile).Trim();
-                if (IsExpectedGamePath(saved)) return System.IO.Path.GetFullPath(saved);
+                var saved = File.ReadAllText(_gamePathFile).Trim();
+                if (IsExpectedGamePath(saved)) return Path.GetFullPath(saved);
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
@@ -234,7 +235,7 @@ public partial class MainWindow : Window
     }
 
     private static bool IsExpectedGamePath(string path) =>
-        System.IO.Path.IsPathFullyQualified(path) && string.Equals(System.IO.Path.GetFileName(path), GameExeName, StringComparison.OrdinalIgnoreCase);
+        Path.IsPathFullyQualified(path) && string.Equals(Path.GetFileName(path), GameExeName, StringComparison.OrdinalIgnoreCase);
 
     private bool IsInstalledGameValid() => _gamePath is not null && IsExpectedGamePath(_gamePath) && File.Exists(_gamePath);
 
@@ -252,8 +253,8 @@ public partial class MainWindow : Window
     {
         try
         {
-            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(_gamePathFile)!);
-            System.IO.File.WriteAllText(_gamePathFile, _gamePath);
+            Directory.CreateDirectory(Path.GetDirectoryName(_gamePathFile)!);
+            File.WriteAllText(_gamePathFile, _gamePath);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }
