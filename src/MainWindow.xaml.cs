@@ -200,7 +200,7 @@ public partial class MainWindow : Window
         const string happyCodeComponent = "happycode";
         const string happyCodeCppComponent = "happycode-cpp";
         const string happyCodeRustComponent = "happycode-rust";
-        string[] selected = ["happycode"];
+        string[] selected = [happyCodeComponent];
         try { if (File.Exists(_optionsFile)) selected = JsonSerializer.Deserialize<string[]>(File.ReadAllText(_optionsFile)) ?? []; }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { }
         _loadingOptions = true;
