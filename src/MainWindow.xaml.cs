@@ -131,12 +131,12 @@ public partial class MainWindow : Window
         if (HappyCodeOption.IsChecked == true) options.Add(happyCodeComponent);
         if (HappyCodeCppOption.IsChecked == true) options.Add(happyCodeCppComponent);
         if (HappyCodeRustOption.IsChecked == true) options.Add(happyCodeRustComponent);
-        var module = ModulesPanel.Children.OfType<CheckBox>().ToList();
-        if (module.Count > 0)
+        var moduleBoxes = ModulesPanel.Children.OfType<CheckBox>().ToList();
+        if (moduleBoxes.Count > 0)
         {
-            options.AddRange(module.Where(box => box.IsChecked == true).Select(box => (string)box.Tag));
+            options.AddRange(moduleBoxes.Where(box => box.IsChecked == true).Select(box => (string)box.Tag));
         }
-        else if (_claims?.LabIds is { } legacyLabIds) options.AddRange(legacyLabIds.Select(lab => "lab-" + lab).Where(id => !_modulesOff.Contains(id)));
+        else if (_claims?.LabIds is { } labIds) options.AddRange(labIds.Select(lab => "lab-" + lab).Where(id => !_modulesOff.Contains(id)));
         return options;
     }
 
